@@ -5,6 +5,7 @@ using System.Xml;
 using Dazzle.Logger;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Analytics;
 using static Analytics.GalretiaAnalyticsConst;
 using static Analytics.GalretiaAnalytics;
 using System.Runtime.Versioning;
