@@ -9,7 +9,6 @@ namespace Dazzle.Tests
 {
     public class CASHelperTests : StoreFixture
     {
-        private const string StoreUrl = "https://store.example.test/Store";
         private readonly TestAnalyticsService analyticsService = new TestAnalyticsService();
         private readonly CASHelper casHelper;
 

@@ -12,6 +12,7 @@ namespace Dazzle.Tests
     /// </summary>
     public abstract class StoreFixture : IDisposable
     {
+        protected const string StoreUrl = "https://store.example.test/Store";
         protected readonly TokenProtector tokenProtector = new TokenProtector(new Cryptography());
         private readonly List<string> storeIds = new List<string>();
 

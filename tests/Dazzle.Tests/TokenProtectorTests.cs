@@ -6,8 +6,6 @@ namespace Dazzle.Tests
 {
     public class TokenProtectorTests : StoreFixture
     {
-        private const string StoreUrl = "https://store.example.test/Store";
-
         [Fact]
         public void Save_KeepsOneEncryptedFilePerStoreThatRetrieveReads()
         {
