@@ -1,5 +1,5 @@
 // Stand-in for the outside analytics library, which is not served: it writes each event, with the
-// properties that have a name, as one line to standard output instead of sending it.
+// first count properties, as one line to standard output instead of sending it.
 using System;
 using System.Collections.Generic;
 
@@ -31,10 +31,7 @@ namespace Analytics
             var named = new List<string>();
             for (int i = 0; i < count; i++)
             {
-                if (properties[i].propertyName != null)
-                {
-                    named.Add(properties[i].propertyName + "=" + properties[i].propertyValue);
-                }
+                named.Add(properties[i].propertyName + "=" + properties[i].propertyValue);
             }
             Console.WriteLine("Analytics event {0}/{1} label={2} value={3}: {4}", category, action, label, value, string.Join(", ", named));
         }

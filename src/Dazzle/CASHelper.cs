@@ -164,8 +164,8 @@ namespace Dazzle
             analytics.LogEventWithProperties(CATEGORY_SESSION, ACTION_TERMINATION, null, 0, properties, properties.Length, true);
         }
         /// <summary>
-        /// Properties with empty or whitespace values are skipped, so the correlation and failure
-        /// fields sent for a cancellation are not filled.
+        /// Properties with empty or whitespace values are left out, so a cancellation sends no
+        /// correlation or failure field.
         /// </summary>
         private static AnalyticsProperty[] GetAnalyticsProperties(String serviceRecordId, String configURL, String userName, String correlationId, String errorCode)
         {
@@ -186,6 +186,7 @@ namespace Dazzle
                     i++;
                 }
             }
+            Array.Resize(ref array, i);
             return array;
         }
     }

@@ -57,6 +57,7 @@ namespace Dazzle
                         }
                         if (myFileStream.CanWrite)
                             myFileStream.Write(textAsBytes, 0, textAsBytes.Length);
+                        myFileStream.Close();
                     }
                 }
 

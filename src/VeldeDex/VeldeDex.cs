@@ -159,8 +159,8 @@ namespace VeldeDex
             };
 
             int index = 0;
-            // The array is sized for all four keys. Blank values are skipped and kept entries are
-            // packed from the start, so any slots from index onward keep their default value.
+            // The array is sized for all four keys. Blank values are skipped, kept entries are
+            // packed from the start, and the array is then cut to the kept entries.
             AnalyticsProperty[] analyticsProperties = new AnalyticsProperty[analyticsPropertiesKeyValue.Count];
             foreach (KeyValuePair<string, string> property in analyticsPropertiesKeyValue)
             {
@@ -171,6 +171,7 @@ namespace VeldeDex
                     index++;
                 }
             }
+            Array.Resize(ref analyticsProperties, index);
 
             return analyticsProperties;
         }
