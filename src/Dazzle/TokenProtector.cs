@@ -49,7 +49,7 @@ namespace Dazzle
                 {
                     // This named mutex is shared with Retrieve so that reads never see a
                     // half-written file.
-                    using (GateKeeper mutax = new GateKeeper("GalretiaTokenFileProtectorMutex"))
+                    using (GateKeeper mutex = new GateKeeper("GalretiaTokenFileProtectorMutex"))
                     {
                         if (isFileExist)
                         {
@@ -80,22 +80,21 @@ namespace Dazzle
         /// </summary>
         private int ReadBytes(FileStream stream, byte[] buffer)
         {
-            int num = 0;
+            int totalBytesRead = 0;
             while (true)
             {
-                int num2 = buffer.Length - num;
-                int num3 = stream.Read(buffer, num, num2);
-                if (num3 == 0)
+                int bytesRead = stream.Read(buffer, totalBytesRead, buffer.Length - totalBytesRead);
+                if (bytesRead == 0)
                 {
                     break;
                 }
-                num += num3;
-                if (num == buffer.Length)
+                totalBytesRead += bytesRead;
+                if (totalBytesRead == buffer.Length)
                 {
                     break;
                 }
             }
-            return num;
+            return totalBytesRead;
         }
 
         public string Retrieve(string StoreConfigURL, string UniqueID)
@@ -112,7 +111,7 @@ namespace Dazzle
 
             try
             {
-                using (GateKeeper mutax = new GateKeeper("GalretiaTokenFileProtectorMutex"))
+                using (GateKeeper mutex = new GateKeeper("GalretiaTokenFileProtectorMutex"))
                 {
                     fileStream = new FileStream(filePath, FileMode.Open);
                     // The buffer is sized to the file length, so an empty file skips decryption
