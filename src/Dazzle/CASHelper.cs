@@ -23,7 +23,7 @@ namespace Dazzle
     [SupportedOSPlatformAttribute("windows")]
     public class CASHelper : ICASHelper
     {
-        private const int NUMBER_OF_MILLISECONDS_IN_A_DAY = 86400;
+        private const int NUMBER_OF_SECONDS_IN_A_DAY = 86400;
         private readonly ITokenProtector tokenProtector;
         private readonly IAnalyticsSrv analyticsSrv_;
         public const string TicketResponse = "ticketresponse";
@@ -148,7 +148,7 @@ namespace Dazzle
                  
                 long timeGap = tokenExpiryTime - currentTime;
 
-                return timeGap < NUMBER_OF_MILLISECONDS_IN_A_DAY;
+                return timeGap < NUMBER_OF_SECONDS_IN_A_DAY;
             }
             catch (Exception)
             {
