@@ -20,7 +20,7 @@ namespace Dazzle
         public string expiry { get; set; }
     }
 
-    [SupportedOSPlatformAttribute("windows")]
+    [SupportedOSPlatform("windows")]
     public class CASHelper : ICASHelper
     {
         private const int NUMBER_OF_SECONDS_IN_A_DAY = 86400;
@@ -89,7 +89,7 @@ namespace Dazzle
                 var storedJsonData = tokenProtector.Retrieve(provider.ConfigURL, provider.ServiceRecordId);
                 // Retrieve returns an empty string both for a missing file and for a read or
                 // decrypt failure, so either case forces a fetch.
-                if (storedJsonData == string.Empty || IsTokenAbsentorGoingToexpireInADay(storedJsonData, provider.UserName))
+                if (storedJsonData == string.Empty || IsTokenAbsentOrGoingToExpireInADay(storedJsonData, provider.UserName))
                 {
                     var xmlString = provider.GetAnalyticsServiceTokenInfo(false);
                     if (xmlString != string.Empty)
@@ -136,7 +136,7 @@ namespace Dazzle
         /// Returns true when the expiry is less than 86400 seconds away. For example, an expiry
         /// 3600 seconds from now returns true.
         /// </summary>
-        private bool IsTokenAbsentorGoingToexpireInADay(string jsonDataString, string username)
+        private bool IsTokenAbsentOrGoingToExpireInADay(string jsonDataString, string username)
         {
             try
             {
